@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.Net.Mail;
 using System.Xml;
 
 namespace Telrino.OnTime.Services {
