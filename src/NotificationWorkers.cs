@@ -39,8 +39,8 @@ namespace Telrino.OnTime.Services {
 			var culture = GlobalSettings.Get().DefaultCultureInfo;
 			if (!string.IsNullOrWhiteSpace(culture)) {
 				var cultureInfo = CultureInfo.GetCultureInfo(culture);
-				System.Threading.Thread.CurrentThread.CurrentCulture = cultureInfo;
-				System.Threading.Thread.CurrentThread.CurrentUICulture = cultureInfo;
+				Thread.CurrentThread.CurrentCulture = cultureInfo;
+				Thread.CurrentThread.CurrentUICulture = cultureInfo;
 			}
 			var results = new Notification.Results();
 			foreach (var item in items) {
